@@ -98,14 +98,14 @@ namespace UnrealRSC
                 if (settingnames[i].ToLower() == "redirectpath") { redirectPath = settingvalues[i]; }
                 if (settingnames[i].ToLower() == "verbose") { debug = Convert.ToBoolean(settingvalues[i]); }
                 if (settingnames[i].ToLower() == "gshost") { gsHost = settingvalues[i]; }
-                if (settingnames[i].ToLower() == "gsport") { gsPort = Convert.ToInt16(settingvalues[i]); }
+                if (settingnames[i].ToLower() == "gsport") { gsPort = Convert.ToInt32(settingvalues[i]); }
                 if (settingnames[i].ToLower() == "gsuser") { gsUser = settingvalues[i]; }
                 if (settingnames[i].ToLower() == "gspw") { gsPw = settingvalues[i]; }
                 if (settingnames[i].ToLower() == "gspath") { gsPath = settingvalues[i]; }
                 if (settingnames[i].ToLower() == "gspassv") { gsPassv = Convert.ToBoolean(settingvalues[i]); }
 
                 if (settingnames[i].ToLower() == "redirhost") { redirHost = settingvalues[i]; }
-                if (settingnames[i].ToLower() == "redirport") { redirPort = Convert.ToInt16(settingvalues[i]); }
+                if (settingnames[i].ToLower() == "redirport") { redirPort = Convert.ToInt32(settingvalues[i]); }
                 if (settingnames[i].ToLower() == "rediruser") { redirUser = settingvalues[i]; }
                 if (settingnames[i].ToLower() == "redirpw") { redirPw = settingvalues[i]; }
                 if (settingnames[i].ToLower() == "redirpath") { redirPath = settingvalues[i]; }
