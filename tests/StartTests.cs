@@ -1,0 +1,52 @@
+namespace UnrealRSC.Tests
+{
+    // jobs 1 to 3: first run, settings, checks before work
+    public class StartTests
+    {
+        [Fact]
+        public void FirstRunWritesTheNamedConfigFromDefaultIniAndStops()
+        {
+            string config = Path.Combine(TestRun.TempDir(), "my.ini");
+            string output = TestRun.Program(config);
+            Assert.Contains("not found, we'll create it for you", output);
+            Assert.DoesNotContain("Loading exception list", output);
+            Assert.Equal(File.ReadAllText(Path.Combine(TestRun.BuildDir, "Default.ini")), File.ReadAllText(config));
+        }
+
+        [Fact]
+        public void SettingsAreReadPastCommentLinesAndAMissingCompressPathIsCreated()
+        {
+            string dir = TestRun.TempDir();
+            TestRun.Write(dir, "server/CookedPC/Core.u", 10);
+            string compress = Path.Combine(dir, "compress", "new");
+            string config = Path.Combine(dir, "test.ini");
+            File.WriteAllText(config, "[Verbose]\n// list every file\n//\nfalse\n[Compress]\n// copy only\nfalse\n[CompressPath]\n"
+                + compress + "\n[GSQueryMode]\n// local or ftp\nlocal\n[UT3ServerPath]\n" + dir + "/server\n");
+            string output = TestRun.Program(config);
+            Assert.True(Directory.Exists(compress));
+            Assert.DoesNotContain("Parsing", output);
+            Assert.Contains("Loaded file listing.  Number of files: 1", output);
+            Assert.Contains("This is no custom content on your server", output);
+        }
+
+        [Fact]
+        public void ChecksBeforeWorkStopTheProgramWithTheirMessage()
+        {
+            string dir = TestRun.TempDir();
+            string missing = Path.Combine(dir, "missing");
+            (string[] settings, string message)[] cases =
+            {
+                (new[] { "UT3Bin", dir, "Compress", "true" }, "Could not find UT3 binary"),
+                (new[] { "Compress", "false", "GSQueryMode", "local", "UT3ServerPath", missing }, "Path for [UT3ServerPath] does not exist"),
+                (new[] { "Compress", "false", "RedirQueryMode", "local", "RedirectPath", missing }, "Path for [RedirectPath] does not exist"),
+                (new[] { "Compress", "false", "GSQueryMode", "http" }, "An unhandled error has occurred.  Please report this error to us at www.samplelabs.example\nUnknown query mode"),
+            };
+            foreach ((string[] settings, string message) in cases)
+            {
+                string output = TestRun.Program(TestRun.Ini(dir, settings));
+                Assert.Contains(message, output);
+                Assert.DoesNotContain("Custom files found", output);
+            }
+        }
+    }
+}
