@@ -547,7 +547,7 @@ namespace UnrealRSC
                 {
                     if (unix)
                     {
-                        line = flist[i].ToString().Replace(" ", "\\ ") + " ";
+                        line = "\"" + flist[i] + "\" ";
                     }
                     else
                     {
@@ -726,7 +726,7 @@ namespace UnrealRSC
                 {
                     if (unix)
                     {
-                        line = local.Replace(" ", "\\ ") + " ";
+                        line = "\"" + local + "\" ";
                     }
                     else
                     {
