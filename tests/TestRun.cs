@@ -59,7 +59,7 @@ namespace UnrealRSC.Tests
 
         public static string[] Files(string dir)
         {
-            return Directory.GetFiles(dir).Select(Path.GetFileName).Order().ToArray();
+            return Directory.GetFiles(dir).Select(Path.GetFileName).Order(StringComparer.Ordinal).ToArray();
         }
 
         public static byte[] Gunzip(string path)
