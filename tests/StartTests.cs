@@ -19,10 +19,8 @@ namespace UnrealRSC.Tests
             string dir = TestRun.TempDir();
             TestRun.Write(dir, "server/CookedPC/Core.u", 10);
             string compress = Path.Combine(dir, "compress", "new");
-            string config = Path.Combine(dir, "test.ini");
-            File.WriteAllText(config, "[Verbose]\n// list every file\n//\nfalse\n[Compress]\n// copy only\nfalse\n[CompressPath]\n"
-                + compress + "\n[GSQueryMode]\n// local or ftp\nlocal\n[UT3ServerPath]\n" + dir + "/server\n");
-            string output = TestRun.Program(config);
+            string output = TestRun.Program(TestRun.Ini(dir, "Verbose", "// list every file\n//\nfalse", "Compress", "// copy only\nfalse",
+                "CompressPath", compress, "GSQueryMode", "// local or ftp\nlocal", "UT3ServerPath", Path.Combine(dir, "server")));
             Assert.True(Directory.Exists(compress));
             Assert.DoesNotContain("Parsing", output);
             Assert.Contains("Loaded file listing.  Number of files: 1", output);
