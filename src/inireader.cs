@@ -32,8 +32,9 @@ namespace UnrealRSC
             while ((line = cfgreader.ReadLine()) != null)
             {
                 line = line.Trim();
-                if (line.StartsWith("[") & line.EndsWith("]") & readval == false)
+                if (line.StartsWith("[") & line.EndsWith("]"))
                 {
+                    if (readval == true) { values.Add(""); } //the last setting had no value line
                     names.Add(line.TrimStart(Convert.ToChar("[")).TrimEnd(Convert.ToChar("]")));
                     readval = true;
                     valmissing = true;
@@ -45,6 +46,7 @@ namespace UnrealRSC
                 }
                 valmissing = false;
             }
+            if (readval == true) { values.Add(""); }
             settingvalues = new string[values.Count];
             settingnames = new string[names.Count];
             values.CopyTo(settingvalues);

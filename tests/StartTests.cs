@@ -14,13 +14,14 @@ namespace UnrealRSC.Tests
         }
 
         [Fact]
-        public void SettingsAreReadPastCommentLinesAndAMissingCompressPathIsCreated()
+        public void SettingsAreReadPastCommentLinesAndMissingValuesAndAMissingCompressPathIsCreated()
         {
             string dir = TestRun.TempDir();
             TestRun.Write(dir, "server/CookedPC/Core.u", 10);
             string compress = Path.Combine(dir, "compress", "new");
-            string output = TestRun.Program(TestRun.Ini(dir, "Verbose", "// list every file\n//\nfalse", "Compress", "// copy only\nfalse",
-                "CompressPath", compress, "GSQueryMode", "// local or ftp\nlocal", "UT3ServerPath", Path.Combine(dir, "server")));
+            // [RedirPw] and [HybridHTML] have no value line: the one followed by a header, the other last in the file
+            string output = TestRun.Program(TestRun.Ini(dir, "Verbose", "// list every file\n//\nfalse\n[RedirPw]", "Compress", "// copy only\nfalse",
+                "CompressPath", compress, "GSQueryMode", "// local or ftp\nlocal", "UT3ServerPath", Path.Combine(dir, "server") + "\n[HybridHTML]"));
             Assert.True(Directory.Exists(compress));
             Assert.DoesNotContain("Parsing", output);
             Assert.Contains("Loaded file listing.  Number of files: 1", output);
