@@ -857,7 +857,7 @@ namespace UnrealRSC
                             }
                         }
 
-                        if (remote[j].Size == file.Length)
+                        if (j < remote.Length && remote[j].Size == file.Length)
                         {
                             Console.WriteLine("Uploaded ok, file size matches; moving on.");
                             break;

@@ -1,6 +1,6 @@
 namespace UnrealRSC.Tests
 {
-    // jobs 8 and 9: an FTP game server, and an FTP or hybrid redirect, on 127.0.0.1
+    // jobs 8 to 10: an FTP game server, and an FTP or hybrid redirect, on 127.0.0.1
     public class FtpTests
     {
         readonly string dir = TestRun.TempDir();
@@ -48,12 +48,28 @@ namespace UnrealRSC.Tests
         }
 
         [Fact]
+        public void UploadRefusedBeforeTheFileIsOnTheRedirectIsTriedAgain()
+        {
+            Directory.CreateDirectory(redirect);
+            string output;
+            using (LocalServer gs = LocalServer.Ftp(Path.Combine(dir, "gs")),
+                redir = new LocalServer(Path.Combine(TestRun.Tests, "full_once_ftp.py") + " {0} " + Path.Combine(dir, "redirect")))
+            {
+                output = Run(gs, redir, "RedirQueryMode", "ftp");
+            }
+            Assert.Contains("Resuming upload...", output);
+            Assert.Equal(new[] { "DM-Custom.ut3.uz3", "My Map.ut3.uz3", "MyPkg.u.uz3" }, TestRun.Files(redirect));
+            Assert.Equal(File.ReadAllBytes(custom), TestRun.Gunzip(Path.Combine(redirect, "DM-Custom.ut3.uz3")));
+            Assert.Empty(TestRun.Files(compress));
+        }
+
+        [Fact]
         public void HybridRedirectIsReadFromItsHtmlListing()
         {
             TestRun.Write(dir, "redirect/ut3/My Map.ut3.uz3", 40);
             string output;
             using (LocalServer gs = LocalServer.Ftp(Path.Combine(dir, "gs")), redir = LocalServer.Ftp(Path.Combine(dir, "redirect")),
-                http = new LocalServer("http.server", "{0} --bind 127.0.0.1 --directory " + redirect))
+                http = new LocalServer("-m http.server {0} --bind 127.0.0.1 --directory " + redirect))
             {
                 output = Run(gs, redir, "RedirQueryMode", "hybrid", "HybridHTML", "http://127.0.0.1:" + http.Port + "/");
             }

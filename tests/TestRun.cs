@@ -9,7 +9,7 @@ namespace UnrealRSC.Tests
     // Runs the built program as its user does: in its build folder, with a config file, no standard input.
     static class TestRun
     {
-        static readonly string Tests = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../"));
+        public static readonly string Tests = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../"));
         public static readonly string Stubs = Path.GetFullPath(Path.Combine(Tests, "../stubs"));
         public static readonly string BuildDir = Path.Combine(Tests, "../src", Path.GetRelativePath(Tests, AppContext.BaseDirectory));
 
@@ -86,9 +86,9 @@ namespace UnrealRSC.Tests
         readonly Process process;
         public readonly int Port = TestRun.FreePort();
 
-        public LocalServer(string module, string arguments)
+        public LocalServer(string arguments)
         {
-            process = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m " + module + " " + string.Format(arguments, Port))
+            process = Process.Start(new ProcessStartInfo("/usr/bin/python3", string.Format(arguments, Port))
             {
                 RedirectStandardError = true,
                 RedirectStandardOutput = true,
@@ -104,7 +104,7 @@ namespace UnrealRSC.Tests
 
         public static LocalServer Ftp(string dir)
         {
-            return new LocalServer("pyftpdlib", "-i 127.0.0.1 -p {0} -w -d " + dir + " -u ut3 -P secret");
+            return new LocalServer("-m pyftpdlib -i 127.0.0.1 -p {0} -w -d " + dir + " -u ut3 -P secret");
         }
 
         public void Dispose()
