@@ -525,13 +525,11 @@ namespace UnrealRSC
         //this will then generate a .uz3 which we then strip of the original file.
         private void compress_local(ref ArrayList flist, string compressPath, string binloc, string bin, Boolean compress)
         {
-            Boolean unix=false;
             Int32 maxchars = 32767;
             string cmdline = "compress -nohomedir ";
             string line = "";
             if (Environment.OSVersion.Platform == PlatformID.Unix)
             {
-                unix = true;
                 maxchars = 2147483647;
             }
 
@@ -545,14 +543,7 @@ namespace UnrealRSC
 
                 if (flist[i].ToString().Contains(" "))
                 {
-                    if (unix)
-                    {
-                        line = "\"" + flist[i] + "\" ";
-                    }
-                    else
-                    {
-                        line = "\"" + flist[i] + "\" ";
-                    }
+                    line = "\"" + flist[i] + "\" ";
                 }
                 else
                 {
@@ -627,7 +618,6 @@ namespace UnrealRSC
         //compress files on a remote server
         private void compress_ftp(ref ArrayList flist, string compressPath, string binloc, string bin, ref FTPConnection gsFtp, Boolean compress)
         {
-            Boolean unix = false;
             Int32 maxchars = 32767;
             string cmdline = "compress -nohomedir ";
             string line = "";
@@ -635,7 +625,6 @@ namespace UnrealRSC
             Boolean dl;
             if (Environment.OSVersion.Platform == PlatformID.Unix)
             {
-                unix = true;
                 maxchars = 2147483647;
             }
 
@@ -724,14 +713,7 @@ namespace UnrealRSC
                 
                 if (local.ToString().Contains(" "))
                 {
-                    if (unix)
-                    {
-                        line = "\"" + local + "\" ";
-                    }
-                    else
-                    {
-                        line = "\"" + local + "\" ";
-                    }
+                    line = "\"" + local + "\" ";
                 }
                 else
                 {
