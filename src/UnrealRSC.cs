@@ -530,7 +530,7 @@ namespace UnrealRSC
             string line = "";
             if (Environment.OSVersion.Platform == PlatformID.Unix)
             {
-                maxchars = 2147483647;
+                maxchars = Int32.MaxValue;
             }
 
             //go through all the files now and generate our command
@@ -625,7 +625,7 @@ namespace UnrealRSC
             Boolean dl;
             if (Environment.OSVersion.Platform == PlatformID.Unix)
             {
-                maxchars = 2147483647;
+                maxchars = Int32.MaxValue;
             }
 
             //try to rejoin the server we were last connected to
