@@ -711,7 +711,7 @@ namespace UnrealRSC
                 }
 
                 
-                if (local.ToString().Contains(" "))
+                if (local.Contains(" "))
                 {
                     line = "\"" + local + "\" ";
                 }

@@ -35,7 +35,7 @@ namespace UnrealRSC
                 if (line.StartsWith("[") & line.EndsWith("]"))
                 {
                     if (readval == true) { values.Add(""); } //the last setting had no value line
-                    names.Add(line.TrimStart(Convert.ToChar("[")).TrimEnd(Convert.ToChar("]")));
+                    names.Add(line.TrimStart('[').TrimEnd(']'));
                     readval = true;
                     valmissing = true;
                 }
