@@ -58,8 +58,8 @@ namespace UnrealRSC
 
             FTPConnection gsFtp = new FTPConnection();
             FTPConnection redirFtp = new FTPConnection();
-            gsFtp.BytesTransferred += new BytesTransferredHandler(gsFtp_BytesTransferred);
-            redirFtp.BytesTransferred += new BytesTransferredHandler(gsFtp_BytesTransferred);
+            gsFtp.BytesTransferred += new BytesTransferredHandler(ftp_BytesTransferred);
+            redirFtp.BytesTransferred += new BytesTransferredHandler(ftp_BytesTransferred);
 
             //check for win or unix
             if (Environment.OSVersion.Platform == PlatformID.Unix)
@@ -338,8 +338,8 @@ namespace UnrealRSC
             Console.ReadLine();
         }
 
-        //gameserver ftp bytestransferred event handler
-        private void gsFtp_BytesTransferred(object sender, BytesTransferredEventArgs e)
+        //ftp bytestransferred event handler, for the game server and the redirect
+        private void ftp_BytesTransferred(object sender, BytesTransferredEventArgs e)
         {
             Console.ForegroundColor = ConsoleColor.DarkRed;
             Console.Write("█");
